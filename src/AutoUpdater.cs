@@ -21,12 +21,14 @@ namespace Updater
 
     public class AutoUpdater
     {
-        private static readonly string GetClientDLLVersionLink = "https://sentinel-api.example/version/dll";
-        private static readonly string GetBootstrapperVersionLink = "https://sentinel-api.example/version/bootstrapper";
+        private static readonly string ApiLink = Environment.GetEnvironmentVariable("UPDATER_API") ?? "https://sentinel-api.example";
 
-        private static readonly string DownloadBootstrapperLink = "https://sentinel-api.example/version/bootstrapper/download";
-        private static readonly string DownloadInjectorDLLLink = "https://sentinel-api.example/version/bootstrapper/downloadInjector";
-        private static readonly string DownloadClientDLLLink = "https://sentinel-api.example/version/dll/download";
+        private static readonly string GetClientDLLVersionLink = ApiLink + "/version/dll";
+        private static readonly string GetBootstrapperVersionLink = ApiLink + "/version/bootstrapper";
+
+        private static readonly string DownloadBootstrapperLink = ApiLink + "/version/bootstrapper/download";
+        private static readonly string DownloadInjectorDLLLink = ApiLink + "/version/bootstrapper/downloadInjector";
+        private static readonly string DownloadClientDLLLink = ApiLink + "/version/dll/download";
 
         public static readonly string ClientDLLPath = @"bin\sentinel.dll";
         public static readonly string BootstrapperNewPath = @"Sentinel_new.exe";
