@@ -14,12 +14,12 @@ namespace Stubs
     {
         private readonly HttpListener listener = new HttpListener();
         private readonly string folder;
-        private readonly string[] bootstrapperVersion;
+        private readonly int[] bootstrapperVersion;
 
         public UpdateServer(string folder, string bootstrapperVersion, string prefix)
         {
             this.folder = folder;
-            this.bootstrapperVersion = bootstrapperVersion.Split('.');
+            this.bootstrapperVersion = Array.ConvertAll(bootstrapperVersion.Split('.'), int.Parse);
             listener.Prefixes.Add(prefix);
         }
 
@@ -63,8 +63,8 @@ namespace Stubs
                 case "/version/dll":
                     return Encoding.UTF8.GetBytes("{\"info\":{\"hash\":\"" + Hash("sentinel.dll") + "\"}}");
                 case "/version/bootstrapper":
-                    return Encoding.UTF8.GetBytes("{\"info\":{\"bootstrapperVersion\":{\"major\":" + int.Parse(bootstrapperVersion[0])
-                        + ",\"minor\":" + int.Parse(bootstrapperVersion[1]) + ",\"patch\":" + int.Parse(bootstrapperVersion[2])
+                    return Encoding.UTF8.GetBytes("{\"info\":{\"bootstrapperVersion\":{\"major\":" + bootstrapperVersion[0]
+                        + ",\"minor\":" + bootstrapperVersion[1] + ",\"patch\":" + bootstrapperVersion[2]
                         + "},\"injectorVersion\":\"" + Hash("injector.dll") + "\"}}");
                 case "/version/dll/download":
                     return Read("sentinel.dll");
